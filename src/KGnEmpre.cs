@@ -45,10 +45,10 @@ namespace KGnEmpreBD
         private void InicializaServer()
         {
             this.Set_Appserver(this.g_valueA, this.g_valueB);
-            // Only a result of 1 counts as failure here. ProgramLogin returns 0 on connection or
-            // timeout errors, so a reconnect that fails that way passes silently and the retry
-            // that follows hits the dead channel.
-            if (this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1)
+            // A result of 1 is a refused login. ProgramLogin returns 0 on connection or timeout
+            // errors and leaves the channel faulted, so a faulted channel counts as failure too.
+            if (this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1
+                || ((System.ServiceModel.IClientChannel)this.com).State == System.ServiceModel.CommunicationState.Faulted)
             {
                 throw new System.Runtime.InteropServices.COMException(this.g_Txterror);
             }
@@ -303,13 +303,17 @@ namespace KGnEmpreBD
         #endregion
         #region Implementation of KGnEmpreBD.KGnEmpre (IKGnEmpre)
         /// <summary>
-        /// Replaces the channel with a new one for every call and does not close the previous one.
+        /// Replaces the channel with a new one for every call and aborts the previous one.
         /// valueA and valueB are passed to ServiceWrapper as given.
         /// </summary>
         public void Set_Appserver(String valueA, String valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (this.com != null)
+            {
+                ((System.ServiceModel.IClientChannel)this.com).Abort();
+            }
             this.com = new ServiceWrapper<KGnEmpreBD.ServiceReference.IKGnEmpreWCF>(valueA, valueB).Channel;
         }
 
