@@ -15,7 +15,7 @@ namespace KGnEmpreBD
         /// <summary>
         /// Must be called before any other member, because it creates the channel.
         /// </summary>
-        void Set_Appserver(String valueA, String valueB);
+        void Set_Appserver(String pStServidor, String pStPuerto);
 
         int ProgramLogin(Object p_data_in, out Object p_data_out, out String p_txtError);
         int Generic(Object pDataIN, out Object pDataOUT);

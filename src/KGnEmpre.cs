@@ -29,8 +29,8 @@ namespace KGnEmpreBD
         private Object g_data_in;
         private Object g_data_out;
         private String g_Txterror;
-        private String g_valueA;
-        private String g_valueB;
+        private String g_Servidor;
+        private String g_Puerto;
 
         public KGnEmpre()
         {
@@ -44,7 +44,7 @@ namespace KGnEmpreBD
         /// </summary>
         private void InicializaServer()
         {
-            this.Set_Appserver(this.g_valueA, this.g_valueB);
+            this.Set_Appserver(this.g_Servidor, this.g_Puerto);
             // A result of 1 is a refused login. ProgramLogin returns 0 on connection or timeout
             // errors and leaves the channel faulted, so a faulted channel counts as failure too.
             if (this.ProgramLogin(this.g_data_in, out this.g_data_out, out this.g_Txterror) == 1
@@ -304,17 +304,17 @@ namespace KGnEmpreBD
         #region Implementation of KGnEmpreBD.KGnEmpre (IKGnEmpre)
         /// <summary>
         /// Replaces the channel with a new one for every call and aborts the previous one.
-        /// valueA and valueB are passed to ServiceWrapper as given.
+        /// pStServidor and pStPuerto are passed to ServiceWrapper as given.
         /// </summary>
-        public void Set_Appserver(String valueA, String valueB)
+        public void Set_Appserver(String pStServidor, String pStPuerto)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_Servidor = pStServidor;
+            g_Puerto = pStPuerto;
             if (this.com != null)
             {
                 ((System.ServiceModel.IClientChannel)this.com).Abort();
             }
-            this.com = new ServiceWrapper<KGnEmpreBD.ServiceReference.IKGnEmpreWCF>(valueA, valueB).Channel;
+            this.com = new ServiceWrapper<KGnEmpreBD.ServiceReference.IKGnEmpreWCF>(pStServidor, pStPuerto).Channel;
         }
 
         public int ProgramLogin(Object p_data_in, out Object p_data_out, out String p_txtError)
