@@ -113,7 +113,7 @@ namespace KGnEmpreBD
             object[] dataIn;
             // The service takes object[]. An array is passed through; any other value is wrapped
             // in a one-element array. For example, Params = 5 is sent as [5].
-            if (Params is object[] && !(Params is System.DBNull))
+            if (Params is object[])
             {
                 dataIn = (object[])Params;
             }
@@ -340,13 +340,13 @@ namespace KGnEmpreBD
             }
             catch (System.ServiceModel.CommunicationException e)
             {
-                p_data_out = (Object)0;
+                p_data_out = 0;
                 p_txtError = e.Message;
                 return 0;
             }
             catch (System.TimeoutException e)
             {
-                p_data_out = (Object)0;
+                p_data_out = 0;
                 p_txtError = e.Message;
                 return 0;
             }
@@ -491,9 +491,7 @@ namespace KGnEmpreBD
 
                 Object[] dataIn;
                 dataIn = (Object[])pDataIN;
-                int lResult = com.GenerarRMT(dataIn);
-
-                return lResult;
+                return com.GenerarRMT(dataIn);
             }
             catch (System.ServiceModel.FaultException e)
             {
