@@ -596,7 +596,7 @@ namespace KGnEmpreBD
         }
         /// <summary>
         /// A faulted channel must be aborted, because Close on a faulted channel throws. Only the
-        /// current channel is closed; channels replaced by Set_Appserver are not.
+        /// current channel is closed here; Set_Appserver has aborted the ones it replaced.
         /// </summary>
         public void Dispose()
         {
